@@ -9,11 +9,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Diagnostics;
 
