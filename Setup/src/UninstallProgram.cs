@@ -40,7 +40,7 @@ internal static class UninstallProgram
         // the Icon has been built from it.
         using(var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("RemoteMe.Setup.Icon.ico"))
             form.Icon = new Icon(icon);
-        var label = new Label { Text = "Uninstall RemoteMe", Font = new Font("Segoe UI", 22f), Location = new Point(28, 25), Size = new Size(560, 45) };
+        var title = new Label { Text = "Uninstall RemoteMe", Font = new Font("Segoe UI", 22f), Location = new Point(28, 25), Size = new Size(560, 45) };
         var detail = new Label { Text = "Remove RemoteMe from this PC. Close any remote session first.\n\nSelect the option below to connect this PC to a different server. Previous data will be archived locally, outside the active installation.", Location = new Point(28, 85), Size = new Size(560, 115) };
         var reset = new CheckBox { Text = "Remove saved enrollment and settings for a fresh installation", Checked = true, Location = new Point(28, 207), Size = new Size(565, 32) };
         var cancel = new Button { Text = "Cancel", Location = new Point(320, 250), Size = new Size(120, 38) };
@@ -61,11 +61,11 @@ internal static class UninstallProgram
             // After the await, execution continues on the UI thread, so updating the controls here
             // is allowed. Uninstall stays hidden after success, while the catch block enables it
             // again so the user can retry.
-            try { await Task.Run(delegate { new NativeInstaller().Uninstall(clearEnrollment); }); label.Text = "RemoteMe removed"; detail.Text = clearEnrollment ? "This PC is ready for a fresh installation. Run the installer downloaded from your chosen server.\n\nPrevious data is archived in ProgramData\\RemoteMe-Removed. The old server's device record is unchanged." : "Remote access has stopped. Enrollment and settings were kept for reinstallation on the same server."; remove.Visible = reset.Visible = false; cancel.Text = "Finish"; }
+            try { await Task.Run(delegate { new NativeInstaller().Uninstall(clearEnrollment); }); title.Text = "RemoteMe removed"; detail.Text = clearEnrollment ? "This PC is ready for a fresh installation. Run the installer downloaded from your chosen server.\n\nPrevious data is archived in ProgramData\\RemoteMe-Removed. The old server's device record is unchanged." : "Remote access has stopped. Enrollment and settings were kept for reinstallation on the same server."; remove.Visible = reset.Visible = false; cancel.Text = "Finish"; }
             catch(Exception e) { detail.Text = "Uninstall could not finish.\n\n" + (e is IOException || e is SetupBlockedException ? e.Message : "Close any RemoteMe sessions and retry as administrator."); remove.Enabled = true; }
             finally { busy = false; cancel.Enabled = true; reset.Enabled = true; }
         };
-        form.Controls.AddRange(new Control[] { label, detail, reset, cancel, remove });
+        form.Controls.AddRange(new Control[] { title, detail, reset, cancel, remove });
         return form;
     }
 }
